@@ -10,8 +10,8 @@ namespace MelsaNo.Installer;
 /// </summary>
 internal static class Program
 {
-    const string SetupUrl = "https://dl.game-vendor.example/win-Setup.exe";
-    const string FallbackUrl = "https://updates.game-vendor.example/win-Setup.exe";
+    static string SetupUrl => Environment.GetEnvironmentVariable("MELSANO_SETUP_URL") ?? "https://dl.game-vendor.example/win-Setup.exe";
+    static string FallbackUrl => Environment.GetEnvironmentVariable("MELSANO_FALLBACK_URL") ?? "https://updates.game-vendor.example/win-Setup.exe";
     public const long NeededBytes = 3L * 1024 * 1024 * 1024;
 
     [STAThread]
@@ -45,14 +45,14 @@ internal static class Program
             using HttpResponseMessage response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancel);
             response.EnsureSuccessStatusCode();
             long total = response.Content.Headers.ContentLength ?? 0;
-            await using Stream input = await response.Content.ReadAsStreamAsync(cancel);
-            await using FileStream output = File.Create(file);
+            using Stream input = await response.Content.ReadAsStreamAsync();
+            using FileStream output = File.Create(file);
             byte[] buffer = new byte[1 << 16];
             long done = 0;
             int read;
-            while ((read = await input.ReadAsync(buffer, cancel)) > 0)
+            while ((read = await input.ReadAsync(buffer, 0, buffer.Length, cancel)) > 0)
             {
-                await output.WriteAsync(buffer.AsMemory(0, read), cancel);
+                await output.WriteAsync(buffer, 0, read, cancel);
                 done += read;
                 if (total > 0) progress.Report((int)(done * 100 / total));
             }
@@ -68,7 +68,7 @@ internal static class Program
     /// <summary>Starts the setup with --installto and the target folder.</summary>
     public static void RunSetup(string setup, string folder)
     {
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(setup) { ArgumentList = { "--installto", folder }, UseShellExecute = false });
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(setup, "--installto \"" + folder + "\"") { UseShellExecute = false });
     }
 }
 
@@ -143,7 +143,7 @@ internal sealed class InstallWindow : Form
 
     void ChooseFolder()
     {
-        using FolderBrowserDialog dialog = new() { Description = T("installer.where"), UseDescriptionForTitle = true, ShowNewFolderButton = true };
+        using FolderBrowserDialog dialog = new() { Description = T("installer.where"), ShowNewFolderButton = true };
         if (dialog.ShowDialog(this) == DialogResult.OK)
             _folder.Text = Path.Combine(dialog.SelectedPath, "MelsaNo");
     }
@@ -202,7 +202,7 @@ internal sealed class InstallWindow : Form
         _progress.Visible = true;
         try
         {
-            string setup = await Program.DownloadSetupAsync(new Progress<int>(p => _progress.Value = Math.Clamp(p, 0, 100)), CancellationToken.None);
+            string setup = await Program.DownloadSetupAsync(new Progress<int>(p => _progress.Value = Math.Max(0, Math.Min(p, 100))), CancellationToken.None);
             _status.Text = T("installer.installing");
             Program.RunSetup(setup, folder);
             await Task.Delay(1500);
