@@ -49,12 +49,13 @@ public class InstallWindowTests : IDisposable
     [Fact]
     public void Space_line_follows_the_folder_and_an_empty_box_stands_for_the_default()
     {
-        double free = new DriveInfo("/").AvailableFreeSpace / 1073741824.0;
-        Folder.Text = TempFolder();
-        Assert.Equal(Strings.Get("en", "installer.space", free.ToString("0.0"), "3.0"), Space.Text);
-        Space.Text = "";
-        Folder.Text = "";
-        Assert.Equal(Strings.Get("en", "installer.space", free.ToString("0.0"), "3.0"), Space.Text);
+        string expected = Strings.Get("en", "installer.space", (new DriveInfo("/").AvailableFreeSpace / 1073741824.0).ToString("0.0"), "3.0");
+        foreach (string folder in new[] { TempFolder(), "" })
+        {
+            Space.Text = "";
+            Folder.Text = folder;
+            Assert.Equal(expected, Space.Text);
+        }
     }
 
     [Fact]
