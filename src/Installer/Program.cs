@@ -108,15 +108,12 @@ internal sealed class InstallWindow : Form
         Panel box = new() { Bounds = new Rectangle(24, 120, 592, 220), BackColor = Color.FromArgb(225, 26, 18, 40) };
         Label title = new() { Text = T("installer.title"), Font = new Font("Segoe UI", 14, FontStyle.Bold), ForeColor = Color.FromArgb(255, 200, 74), Bounds = new Rectangle(16, 10, 560, 30), BackColor = Color.Transparent };
         Label where = new() { Text = T("installer.where"), Bounds = new Rectangle(16, 46, 560, 22), BackColor = Color.Transparent };
-        TextBox folder = new() { Bounds = new Rectangle(16, 72, 440, 26), Text = DefaultFolder(), BackColor = Color.FromArgb(40, 30, 60), ForeColor = Color.White, BorderStyle = BorderStyle.FixedSingle };
-        _folder = folder;
-        Button change = new() { Text = T("installer.change"), Bounds = new Rectangle(464, 68, 112, 34), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(60, 50, 90), TextAlign = ContentAlignment.MiddleCenter, Padding = Padding.Empty };
-        _change = change;
+        _folder = new TextBox { Bounds = new Rectangle(16, 72, 440, 26), Text = DefaultFolder(), BackColor = Color.FromArgb(40, 30, 60), ForeColor = Color.White, BorderStyle = BorderStyle.FixedSingle };
+        _change = new Button { Text = T("installer.change"), Bounds = new Rectangle(464, 68, 112, 34), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(60, 50, 90), TextAlign = ContentAlignment.MiddleCenter, Padding = Padding.Empty };
         _space = new Label { Bounds = new Rectangle(16, 106, 560, 22), BackColor = Color.Transparent };
         _progress = new ProgressBar { Bounds = new Rectangle(16, 136, 560, 14), Visible = false };
         _status = new Label { Bounds = new Rectangle(16, 154, 400, 44), BackColor = Color.Transparent, ForeColor = Color.FromArgb(255, 176, 92) };
-        Button install = new() { Text = T("installer.install"), Bounds = new Rectangle(424, 160, 152, 44), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(240, 110, 40), Font = new Font("Segoe UI", 12, FontStyle.Bold) };
-        _install = install;
+        _install = new Button { Text = T("installer.install"), Bounds = new Rectangle(424, 160, 152, 44), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(240, 110, 40), Font = new Font("Segoe UI", 12, FontStyle.Bold) };
 
         box.Controls.AddRange([title, where, _folder, _change, _space, _progress, _status, _install]);
         Controls.Add(box);
